@@ -107,11 +107,12 @@ namespace Silverlight
             return target != null;
         }
 
-        // The visible tree from the root visual, or from the element of that name
+        // The visible tree from the root visual, or from the element of that name, shown even when it is hidden
         public string Show(string name = null)
         {
             StringBuilder text = new StringBuilder();
-            Print(text, name == null ? Application.RootVisual : Find(name), 0);
+            UIElement element = name == null ? Application.RootVisual : Find(name) ?? Find(Application.RootVisual, e => ((FrameworkElement)e).Name == name, true);
+            Print(text, element, 0);
             return text.ToString();
         }
 
@@ -122,11 +123,11 @@ namespace Silverlight
                 ?? Find(Application.RootVisual, e => e.GetType().Name == name);
         }
 
-        private static UIElement Find(UIElement element, Func<UIElement, bool> match)
+        private static UIElement Find(UIElement element, Func<UIElement, bool> match, bool hidden = false)
         {
-            if (element == null || element.Visibility != Visibility.Visible) return null;
+            if (element == null || (element.Visibility != Visibility.Visible && !hidden)) return null;
             if (match(element)) return element;
-            return Children(element).Select(c => Find(c, match)).FirstOrDefault(f => f != null);
+            return Children(element).Select(c => Find(c, match, hidden)).FirstOrDefault(f => f != null);
         }
 
         private static IEnumerable<UIElement> Children(UIElement element)
@@ -140,7 +141,7 @@ namespace Silverlight
 
         private static void Print(StringBuilder text, UIElement element, int depth)
         {
-            if (element == null || element.Visibility != Visibility.Visible) return;
+            if (element == null || (element.Visibility != Visibility.Visible && depth > 0)) return;
             CultureInfo c = CultureInfo.InvariantCulture;
             text.Append(' ', depth * 2).Append(element.GetType().Name);
             string name = ((FrameworkElement)element).Name;
@@ -149,6 +150,7 @@ namespace Silverlight
             {
                 text.AppendFormat(c, " @{0:0.##},{1:0.##}", Canvas.GetLeft(element), Canvas.GetTop(element));
             }
+            if (element.Visibility != Visibility.Visible) text.Append(" hidden");
             if (element.Opacity < 1) text.AppendFormat(c, " opacity={0:0.##}", element.Opacity);
             if (element is Control && !((Control)element).IsEnabled) text.Append(" disabled");
 
