@@ -12,15 +12,24 @@ namespace System.IO.IsolatedStorage
         private Dictionary<string, object> _values = new Dictionary<string, object>();
         private string _file;
 
-        // The folder the plug-in host keeps isolated storage in
-        internal static string Folder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jewel");
+        // The folder the plug-in host keeps isolated storage in; a new plug-in reads it anew
+        private static string _folder;
+
+        internal static string Folder
+        {
+            set
+            {
+                _folder = value;
+                _applicationSettings = null;
+            }
+        }
 
         public static IsolatedStorageSettings ApplicationSettings
         {
             get
             {
-                string file = Path.Combine(Folder, "settings.json");
-                if (_applicationSettings == null || _applicationSettings._file != file)
+                string file = Path.Combine(_folder, "settings.json");
+                if (_applicationSettings == null)
                 {
                     _applicationSettings = new IsolatedStorageSettings { _file = file };
                     if (File.Exists(file))

@@ -146,7 +146,7 @@ namespace Silverlight
             text.Append(' ', depth * 2).Append(element.GetType().Name);
             string name = ((FrameworkElement)element).Name;
             if (!string.IsNullOrEmpty(name)) text.Append(" #").Append(name);
-            if (element._attached.ContainsKey("Canvas.Left") || element._attached.ContainsKey("Canvas.Top"))
+            if (element._parent is Canvas)
             {
                 text.AppendFormat(c, " @{0:0.##},{1:0.##}", Canvas.GetLeft(element), Canvas.GetTop(element));
             }
