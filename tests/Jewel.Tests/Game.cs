@@ -170,6 +170,20 @@ namespace Jewel.Tests
             }
         }
 
+        // Whether the server has printed such a line, within a few seconds
+        public static bool Printed(Func<string, bool> match)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (Output)
+                {
+                    if (Output.Any(line => line != null && match(line))) return true;
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -110,10 +110,7 @@ namespace Jewel.Tests
             Assert.Contains("Image #sandImage bitmap 99x205", game.Plugin.Show("sandTimer"));
             game.Plugin.Wait(500);
             Assert.Contains("stopped", game.Plugin.Show("ElementFrontMusic"));
-            lock (Server.Output)
-            {
-                Assert.Contains(Server.Output, line => line.Contains("username=alice") && line.Contains("instanceID=" + Common.InstanceID));
-            }
+            Assert.True(Server.Printed(line => line.Contains("username=alice") && line.Contains("instanceID=" + Common.InstanceID)));
         }
 
         [Fact]
