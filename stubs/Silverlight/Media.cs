@@ -11,10 +11,7 @@ namespace System.Windows.Media
 {
     public enum Stretch
     {
-        None,
-        Fill,
-        Uniform,
-        UniformToFill
+        None
     }
 
     public struct Color
@@ -125,9 +122,7 @@ namespace System.Windows.Media.Imaging
 {
     public enum BitmapCreateOptions
     {
-        None,
-        DelayCreation,
-        IgnoreImageCache
+        None
     }
 
     public class BitmapSource : ImageSource

@@ -36,8 +36,7 @@ namespace System.Windows
     public enum TextAlignment
     {
         Center,
-        Left,
-        Right
+        Left
     }
 
     public enum GridUnitType
@@ -187,7 +186,6 @@ namespace System.Windows
                 object value;
                 return _items.TryGetValue(key, out value) ? value : null;
             }
-            set { _items[key] = value; }
         }
 
         public void Add(object key, object value)
@@ -222,11 +220,6 @@ namespace System.Windows
         internal void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             if (MouseLeftButtonDown != null) MouseLeftButtonDown(this, e);
-        }
-
-        internal void OnMouseMove(MouseEventArgs e)
-        {
-            if (MouseMove != null) MouseMove(this, e);
         }
 
         internal void OnMouseEnter(MouseEventArgs e)
