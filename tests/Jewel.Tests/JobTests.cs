@@ -220,10 +220,7 @@ namespace Jewel.Tests
             Assert.NotEqual(opacity, game.Get<TextBlock>("gameoverNotLoggedIn").Opacity);
 
             game.Click("gameoverQuit");
-            game.Plugin.Wait(600);
-            Assert.True(game.Shows("GameFrontMain"));
-            Assert.False(game.Shows("GameContainer"));
-            Assert.Contains("playing", game.Plugin.Show("ElementFrontMusic"));
+            AssertFrontPage(game);
         }
 
         [Fact]
@@ -253,6 +250,12 @@ namespace Jewel.Tests
 
             game.Click("pauseMenuButton");
             game.Click("pauseMenuQuit");
+            AssertFrontPage(game);
+        }
+
+        // Back on the front page, with its music
+        private static void AssertFrontPage(Game game)
+        {
             game.Plugin.Wait(600);
             Assert.True(game.Shows("GameFrontMain"));
             Assert.False(game.Shows("GameContainer"));
