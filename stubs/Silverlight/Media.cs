@@ -139,9 +139,9 @@ namespace System.Windows.Media.Imaging
             PixelWidth = image.Width;
             PixelHeight = image.Height;
             _pixels = new int[image.Width * image.Height];
+            byte[] d = image.Data;
             for (int i = 0; i < _pixels.Length; i++)
             {
-                byte[] d = image.Data;
                 _pixels[i] = (d[i * 4 + 3] << 24) | (d[i * 4] << 16) | (d[i * 4 + 1] << 8) | d[i * 4 + 2];
             }
         }
