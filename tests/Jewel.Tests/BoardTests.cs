@@ -83,5 +83,21 @@ namespace Jewel.Tests
             game.Frames(1);
             Assert.DoesNotContain("@448,448", Marker(game));
         }
+
+        [Fact]
+        public void ClicksWhileMatchedPiecesShrinkAreIgnored()
+        {
+            Game game = LiveBoard();
+            int[] swap = Game.FindSwap(game.Types(), true);
+            game.ClickPiece(swap[0], swap[1]);
+            game.ClickPiece(swap[2], swap[3]);
+            game.Frames(7);
+            Assert.Contains(game.Pieces, p => p.IsMatched && !p.UseTarget);
+            Assert.DoesNotContain(game.Pieces, p => p.UseTarget);
+            game.ClickPiece(7, 8);
+            Assert.Null(Marker(game));
+            game.Frames(60);
+            Assert.Equal(72, game.Pieces.Count);
+        }
     }
 }

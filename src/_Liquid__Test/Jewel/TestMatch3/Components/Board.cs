@@ -709,7 +709,7 @@ namespace Jewel.Components
 
         private bool IsBusy()
         {
-            return ((_activeCount > 0) || (_currentFalling.Count > 0) || (_lastFallList.Count > 0));
+            return ((_activeCount > 0) || (_currentFalling.Count > 0) || (_lastFallList.Count > 0) || (_toDelete.Count > 0));
         }
         private void Board_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
