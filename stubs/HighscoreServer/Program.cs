@@ -1,4 +1,4 @@
-// Stand-in for the site's game-actions server: keeps the scores and plays it is sent while it runs,
+// Stand-in for the site's game-actions server: keeps the scores it is sent while it runs, prints the plays,
 // and answers the highscore list as the game reads it. Listens on localhost:5080 unless --urls says otherwise.
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,6 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 WebApplication app = builder.Build();
 
 List<Score> scores = new List<Score>();
-List<string> plays = new List<string>();
 
 // Every kept score of that game page, or of that level only, best first
 string Highscores(string gamePageID, int level)
@@ -55,10 +54,6 @@ app.MapPost("/game-actions/RegisterGamePlay", (HttpRequest request) =>
 {
     IFormCollection form = request.Form;
     string play = "RegisterGamePlay username=" + form["username"] + " gamePageID=" + form["gamePageID"] + " instanceID=" + form["instanceID"];
-    lock (plays)
-    {
-        plays.Add(play);
-    }
     Console.WriteLine(play);
     return Results.Content("");
 });

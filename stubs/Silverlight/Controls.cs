@@ -234,15 +234,23 @@ namespace System.Windows.Controls
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
     }
 
-    // Plays nothing: it keeps its source, volume, position and whether it plays
+    // Plays nothing: it keeps its source, volume, position and whether it plays. Each medium is taken to be
+    // silent and of no length, so a play ends on the next frame
     public class MediaElement : FrameworkElement
     {
         private Uri _source;
+        private double _volume = 0.5;
+        private int _plays;
 
         public bool AutoPlay { get; set; } = true;
-        public double Volume { get; set; } = 0.5;
         public TimeSpan Position { get; set; }
         internal bool _playing;
+
+        public double Volume
+        {
+            get { return _volume; }
+            set { _volume = Math.Max(0, Math.Min(1, value)); }
+        }
 
         public Uri Source
         {
@@ -253,7 +261,7 @@ namespace System.Windows.Controls
                 _playing = false;
                 Deployment.Current.Dispatcher.BeginInvoke(delegate
                 {
-                    if (AutoPlay) _playing = true;
+                    if (AutoPlay) Play();
                     if (MediaOpened != null) MediaOpened(this, new RoutedEventArgs());
                 });
             }
@@ -265,6 +273,14 @@ namespace System.Windows.Controls
         public void Play()
         {
             _playing = true;
+            int play = ++_plays;
+            Deployment.Current.Dispatcher.BeginInvoke(delegate
+            {
+                // Not when Stop() or a later play came first
+                if (!_playing || play != _plays) return;
+                _playing = false;
+                if (MediaEnded != null) MediaEnded(this, new RoutedEventArgs());
+            });
         }
 
         public void Stop()

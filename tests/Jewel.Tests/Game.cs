@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -6,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -37,6 +39,8 @@ namespace Jewel.Tests
                 Common.Username = "";
                 Common.WebsiteURL = website ?? Server.Url;
                 Common.Random = new Random(seed);
+                // Spare sounds belong to the page that made them
+                ((IDictionary)typeof(Common).GetField("_soundSpares", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
                 return app;
             }, init);
         }
