@@ -49,6 +49,10 @@ namespace Jewel
         {
             Header.Children.Clear();
             Items.Children.Clear();
+            Header.RowDefinitions.Clear();
+            Header.ColumnDefinitions.Clear();
+            Items.RowDefinitions.Clear();
+            Items.ColumnDefinitions.Clear();
             _storyboards.Clear();
 
             _currentCell = 0;

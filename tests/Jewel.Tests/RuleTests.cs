@@ -87,6 +87,11 @@ namespace Jewel.Tests
             List<Brush> rows = game.Find<Grid>("Items").Children.OfType<Border>().Select(b => b.Background).ToList();
             Assert.Same(rows[0], rows[8]);
             Assert.NotSame(rows[0], rows[4]);
+            // Built again, the table keeps one header row, four columns and a row a score
+            Highscores table = game.Find<Highscores>("Highscores");
+            table.Build(new List<Highscore> { new Highscore() { Username = "carol", Score = 300, Level = 1 } });
+            Assert.Equal(new[] { 1, 4, 1, 4 }, new[] { game.Find<Grid>("Header").RowDefinitions.Count, game.Find<Grid>("Header").ColumnDefinitions.Count,
+                game.Find<Grid>("Items").RowDefinitions.Count, game.Find<Grid>("Items").ColumnDefinitions.Count });
 
             game = new Game(website: Server.Answering("<highscores></highscores>"));
             game.Frames(1);
