@@ -19,7 +19,7 @@ namespace Jewel
         private Brush _rowBackground = null;
         private Brush _altRowBackground = null;
         private Brush _headerForeground = null;
-        private Brush _RowForeground = null;
+        private Brush _rowForeground = null;
         
         private Brush _selectedForeground = null;
         private List<Storyboard> _storyboards = new List<Storyboard>();
@@ -35,7 +35,7 @@ namespace Jewel
             _rowBackground = Application.Current.Resources["HighscoreRow"] as Brush;
             _altRowBackground = Application.Current.Resources["HighscoreRowAlt"] as Brush;
             _headerForeground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
-            _RowForeground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+            _rowForeground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
             _selectedForeground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 0));
             Built = false;
         }
@@ -88,7 +88,7 @@ namespace Jewel
 
         public void AddRow(int rank, Highscore score,Brush background)
         {
-            Brush fg = _RowForeground;
+            Brush fg = _rowForeground;
             if (score.Username == Common.Username)
                 fg = _selectedForeground;
 

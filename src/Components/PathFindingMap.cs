@@ -231,9 +231,9 @@ namespace Jewel.Components
 
                 #region X-1, Y -1
                 _temp = Get(_current, _current.X - 1, _current.Y - 1, 14, targetX, targetY, _current.X - 0, _current.Y - 1, _current.X - 1, _current.Y - 0);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -245,9 +245,9 @@ namespace Jewel.Components
                 #endregion
                 #region X, Y -1
                 _temp = Get(_current, _current.X - 0, _current.Y - 1, 10, targetX, targetY, -1, -1, -1, -1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -259,9 +259,9 @@ namespace Jewel.Components
                 #endregion
                 #region X+1, Y -1
                 _temp = Get(_current, _current.X + 1, _current.Y - 1, 14, targetX, targetY, _current.X + 0, _current.Y - 1, _current.X + 1, _current.Y - 0);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -273,9 +273,9 @@ namespace Jewel.Components
                 #endregion
                 #region X-1, Y -0
                 _temp = Get(_current, _current.X - 1, _current.Y - 0, 10, targetX, targetY, -1, -1, -1, -1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -287,9 +287,9 @@ namespace Jewel.Components
                 #endregion
                 #region X+1, Y -0
                 _temp = Get(_current, _current.X + 1, _current.Y - 0, 10, targetX, targetY, -1, -1, -1, -1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -301,9 +301,9 @@ namespace Jewel.Components
                 #endregion
                 #region X-1, Y +1
                 _temp = Get(_current, _current.X - 1, _current.Y + 1, 14, targetX, targetY, _current.X - 1, _current.Y + 0, _current.X - 0, _current.Y + 1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -315,9 +315,9 @@ namespace Jewel.Components
                 #endregion
                 #region X, Y +1
                 _temp = Get(_current, _current.X - 0, _current.Y + 1, 10, targetX, targetY, -1, -1, -1, -1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -329,9 +329,9 @@ namespace Jewel.Components
                 #endregion
                 #region X+1, Y +1
                 _temp = Get(_current, _current.X + 1, _current.Y + 1, 14, targetX, targetY, _current.X + 1, _current.Y + 0, _current.X + 0, _current.Y + 1);
-                if (_temp != null && !ConstainsCell(_closed, _temp.Index))
+                if (_temp != null && !ContainsCell(_closed, _temp.Index))
                 {
-                    if (!ConstainsCell(_open, _temp.Index))
+                    if (!ContainsCell(_open, _temp.Index))
                     {
                         _open.Add(_temp);
                     }
@@ -352,7 +352,7 @@ namespace Jewel.Components
             return null;
         }
 
-        private bool ConstainsCell(List<CellRef> cells, int index)
+        private bool ContainsCell(List<CellRef> cells, int index)
         {
             return (IndexOfCell(cells, index) >= 0);
         }

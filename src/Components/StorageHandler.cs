@@ -12,10 +12,10 @@ namespace Jewel.Components
         public static string SfxEnabledName     = "SfxEnabled";
         public static string FirstPlay          = "FirstPlay";
         public static string InstanceIDName     = "InstanceID";
-        public static string Map6Available      = "Map2Available";
-        public static string Map7Available      = "Map3Available";
-        public static string Map8Available      = "Map4Available";
-        public static string Map9Available      = "Map5Available";
+        public static string Map2Available      = "Map2Available";
+        public static string Map3Available      = "Map3Available";
+        public static string Map4Available      = "Map4Available";
+        public static string Map5Available      = "Map5Available";
 
         public static void Set(string name, object value)
         {
