@@ -43,7 +43,7 @@ namespace Jewel
                 try
                 {
                     for (int i = 1; i < _sand.FullParticles.Length - 1; i++) res += _sand.FullParticles[i];
-                }catch(Exception ex)
+                }catch(Exception)
                 {
                 }
 
@@ -55,7 +55,7 @@ namespace Jewel
         {
             get
             {
-                return 1 - ((double)CollectedSand / (double)_startSandPixels);
+                return 1 - ((double)CollectedSand / _startSandPixels);
             }
         }
 
@@ -356,8 +356,7 @@ namespace Jewel
 
                         if (_board.IsGameOverLost == false)
                         {
-                            int t = this.CollectedSand;
-                            if (t >= _startSandPixels)
+                            if (this.CollectedSand >= _startSandPixels)
                             {
                                 _board.FinishedTimeUp();
                             }

@@ -70,7 +70,7 @@ namespace Jewel.Components
 
             Background = new SolidColorBrush(Colors.Transparent);
 
-            _pieces.Clip = new RectangleGeometry() { Rect = new Rect(0, 0, 8 * 64, 8 * 64) };
+            _pieces.Clip = new RectangleGeometry() { Rect = new Rect(0, 0, 8 * PathFindingMap.CellWidth, 8 * PathFindingMap.CellHeight) };
             _selectedMarker = new Image { Source = new BitmapImage(new Uri("images/selected.png", UriKind.Relative)), Stretch = Stretch.None, Visibility = System.Windows.Visibility.Collapsed, IsHitTestVisible = false };
 
             Canvas.SetZIndex(_selectedMarker, 2);
@@ -126,7 +126,7 @@ namespace Jewel.Components
                 {
                     for (int x = 0; x < 8; x++)
                     {
-                        _completePieces[x, y] = GetBitmapChunk(new Rect(x * 64, y * 64, 64, 64));
+                        _completePieces[x, y] = GetBitmapChunk(new Rect(x * PathFindingMap.CellWidth, y * PathFindingMap.CellHeight, PathFindingMap.CellWidth, PathFindingMap.CellHeight));
                     }
                 }
             }
@@ -135,7 +135,7 @@ namespace Jewel.Components
         private WriteableBitmap GetBitmapChunk(Rect r)
         {
             int i = 0;
-            WriteableBitmap outputTile = new WriteableBitmap(64, 64); // since were cropping 64x64 tiles
+            WriteableBitmap outputTile = new WriteableBitmap(PathFindingMap.CellWidth, PathFindingMap.CellHeight); // since were cropping 64x64 tiles
             for (int y = (int)r.Top; y < r.Bottom; ++y)
             {
                 for (int x = (int)r.Left; x < r.Right; ++x)
@@ -571,7 +571,6 @@ namespace Jewel.Components
 
         private void GetMatches(List<BoardPiece> matches, int gridX, int gridY, int lowY)
         {
-            List<BoardPiece> temp = new List<BoardPiece>();
             MatchInDirection(matches, gridX, gridY, 1, 0, lowY);//right
             MatchInDirection(matches, gridX, gridY, 0, 1, lowY);//down
         }
@@ -724,8 +723,8 @@ namespace Jewel.Components
             }
 
             Point p = e.GetPosition(this);
-            int gridX = (int)(p.X / 64);
-            int gridY = (int)(p.Y / 64)+1;
+            int gridX = (int)(p.X / PathFindingMap.CellWidth);
+            int gridY = (int)(p.Y / PathFindingMap.CellHeight)+1;
             CellContent sel = _map.Get(gridX, gridY);
             if ((sel != null) && (sel.Type == GridElement.Block))
             {
@@ -744,8 +743,8 @@ namespace Jewel.Components
                 _selectedX = gridX; 
                 _selectedY = gridY;
 
-                Canvas.SetLeft(_selectedMarker, gridX * 64);
-                Canvas.SetTop(_selectedMarker, (gridY-1) * 64);
+                Canvas.SetLeft(_selectedMarker, gridX * PathFindingMap.CellWidth);
+                Canvas.SetTop(_selectedMarker, (gridY-1) * PathFindingMap.CellHeight);
 
             }
             else

@@ -71,19 +71,19 @@ namespace Jewel.Components
             _swapStart = true;
             _swapStartGridX = GridX;
             _swapStartGridY = GridY;
-            MoveTo(gridX * 64, (gridY - 1) * 64, 6);
+            MoveTo(gridX * PathFindingMap.CellWidth, (gridY - 1) * PathFindingMap.CellHeight, 6);
         }
 
         public void CancelSwapBegin(int gridX, int gridY)
         {
             _swapStart = false;
-            MoveTo(gridX * 64, (gridY - 1) * 64, 8); //reposition back!
+            MoveTo(gridX * PathFindingMap.CellWidth, (gridY - 1) * PathFindingMap.CellHeight, 8); //reposition back!
         }
 
         public void Fall()
         {
             _falling = true;
-            MoveTo(GridX * 64, GridY * 64, 5);
+            MoveTo(GridX * PathFindingMap.CellWidth, GridY * PathFindingMap.CellHeight, 5);
         }
 
         public void MoveTo(double tx, double ty, int steps)
@@ -92,8 +92,8 @@ namespace Jewel.Components
             TargetX = tx;
             TargetY = ty;
             _targetSteps = steps;
-            _targetStepX = (TargetX - x) / (double)_targetSteps;
-            _targetStepY = (TargetY - y) / (double)_targetSteps;
+            _targetStepX = (TargetX - x) / _targetSteps;
+            _targetStepY = (TargetY - y) / _targetSteps;
         }
 
         public void Matched()

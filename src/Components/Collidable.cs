@@ -12,22 +12,22 @@ namespace Jewel.Components
         {
             get
             { 
-                return (int)Math.Round(this.x / 64); 
+                return (int)Math.Round(this.x / PathFindingMap.CellWidth); 
             }
             set
             {
-                this.x = value * 64;
+                this.x = value * PathFindingMap.CellWidth;
             }
         }
         public int GridY
         {
             get
             {
-                return (int)Math.Round((this.y + 64.0f) / 64); 
+                return (int)Math.Round((this.y + PathFindingMap.CellHeight) / PathFindingMap.CellHeight); 
             }
             set
             {
-                this.y = (value * 64) - 64;
+                this.y = (value * PathFindingMap.CellHeight) - PathFindingMap.CellHeight;
             }
         }
 

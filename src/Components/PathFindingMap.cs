@@ -139,7 +139,6 @@ namespace Jewel.Components
 
             double diff;
             double dither;
-            double ditherTile;
             double ditherStep;
             double tiles;
 

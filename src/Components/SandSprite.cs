@@ -80,7 +80,7 @@ namespace Jewel.Components
             _background = Color.FromArgb(0, 0, 0, 0);
             _color = color;
             Clear(_background);
-            FullParticles = new int[10];
+            FullParticles = new int[_maxSandTypes];
             PlatformSprite.Clear(Sprite.MaskColor);
 
 
@@ -98,7 +98,7 @@ namespace Jewel.Components
             {
                 _slowTimer = 10;
             }
-            FullParticles = new int[10];
+            FullParticles = new int[_maxSandTypes];
             NonFullParticles = 0;
             for (int index = _particles.Length - 3; index >= 0; index -= 8)
             {
@@ -135,7 +135,7 @@ namespace Jewel.Components
             int nextLineNo = lineNo + 1;
             List<int> particles = _particles[lineNo];
             List<int> newParticles;
-            newParticles = newParticles = _particles[nextLineNo];
+            newParticles = _particles[nextLineNo];
             int lineAndAdd = lineNo & 3;
             int limit = 255;
             for (int index = particles.Count - 1; index >= 0; index--)
@@ -309,7 +309,7 @@ namespace Jewel.Components
             int nextLineNo = lineNo + 1;
             List<int> particles = _particles[lineNo];
             List<int> newParticles;
-            newParticles = newParticles = _particles[nextLineNo];
+            newParticles = _particles[nextLineNo];
             int lineAndAdd = lineNo & 3;
             int limit = 255;
             for (int index = particles.Count - 1; index >= 0; index--)
@@ -471,7 +471,7 @@ namespace Jewel.Components
             int nextLineNo = lineNo + 1;
             List<int> particles = _particles[lineNo];
             List<int> newParticles;
-            newParticles = newParticles = _particles[nextLineNo];
+            newParticles = _particles[nextLineNo];
             int lineAndAdd = lineNo & 3;
             int limit = 255;
             for (int index = particles.Count - 1; index >= 0; index--)
@@ -597,7 +597,7 @@ namespace Jewel.Components
             int nextLineNo = lineNo + 1;
             List<int> particles = _particles[lineNo];
             List<int> newParticles;
-            newParticles = newParticles = _particles[nextLineNo];
+            newParticles = _particles[nextLineNo];
             int lineAndAdd = lineNo & 3;
             int limit = 255;
             for (int index = particles.Count - 1; index >= 0; index--)
@@ -690,31 +690,31 @@ namespace Jewel.Components
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 1;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformDefaultCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillRedColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 2;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformRedCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillGreenColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 3;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformGreenCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillBlueColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 4;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformBlueCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillBlackColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 5;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformBlackCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillWhiteColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 6;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformWhiteCode;
                         }
                         else if (sprite.Bitmap.Pixels[i] == spriteFillMagentaColor)
                         {
-                            PlatformSprite.Bitmap.Pixels[pIndex] = 7;
+                            PlatformSprite.Bitmap.Pixels[pIndex] = Sprite.PlatformMagentaCode;
                         }
                         else
                         {
