@@ -37,14 +37,14 @@ namespace Jewel.Components
         {
             this.Opacity = 0.5;
 
-            var i0 = new Image()
+            var tileImage = new Image()
             {
                 Source = baseImage,
                 Stretch = Stretch.None,
                 CacheMode = new BitmapCache()
             };
 
-            this.Children.Insert(0, i0);
+            this.Children.Insert(0, tileImage);
         }
 
         public override void Dispose()
