@@ -120,6 +120,7 @@ namespace Jewel.Components
             {
                 var stream = Application.GetResourceStream(new Uri(url, UriKind.Relative)).Stream;
                 bmp.SetSource(stream);
+                stream.Close();
                 _complete = new WriteableBitmap(bmp);
 
                 for (int y = 0; y < 8; y++)

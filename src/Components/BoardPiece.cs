@@ -103,6 +103,11 @@ namespace Jewel.Components
 
         public void SetTest(string s)
         {
+            if (_test == null)
+            {
+                _test = new TextBlock();
+                _main.Children.Add(_test);
+            }
             _test.Text = s;
         }
 

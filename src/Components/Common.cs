@@ -99,9 +99,9 @@ namespace Jewel.Components
                 verticalDistance = -verticalDistance;
 
             if (horizontalDistance >= verticalDistance)
-                return (horizontalDistance * 10) + (verticalDistance * 14);   
+                return ((horizontalDistance - verticalDistance) * 10) + (verticalDistance * 14);   
             else
-                return (verticalDistance * 10) + (horizontalDistance * 14);   
+                return ((verticalDistance - horizontalDistance) * 10) + (horizontalDistance * 14);   
         }
 
         public static double NormalizeAngle(double angle)

@@ -122,6 +122,7 @@ namespace Jewel.Components
             {
                 stream = Application.GetResourceStream(new Uri(visualURL, UriKind.Relative)).Stream;
                 bi.SetSource(stream);
+                stream.Close();
                 _imageBitmap = new WriteableBitmap(bi);
                 img = new Image();
                 img.Source = _imageBitmap;
@@ -135,6 +136,7 @@ namespace Jewel.Components
                 bi.CreateOptions = BitmapCreateOptions.None;
                 stream = Application.GetResourceStream(new Uri(underlayURL, UriKind.Relative)).Stream;
                 bi.SetSource(stream);
+                stream.Close();
                 _underlayBitmap = new WriteableBitmap(bi);
                 img = new Image();
                 img.Source = _underlayBitmap;

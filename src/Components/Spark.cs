@@ -18,7 +18,7 @@ namespace Jewel.Components
             _opacityAnimate = 0.01;
             LoopState = LoopState.Loop;
             PlayState = PlayState.Forward;
-            _ticksTillNext = Common.Random.Next(1000);
+            _ticksTillNext = Common.Random.Next(1000) + 1;
             Visibility = Visibility.Collapsed;
             _index = Common.NextUnitIndex;
             _main.CacheMode = null;
@@ -65,7 +65,7 @@ namespace Jewel.Components
             {
                 if (--_ticksPlaying == 0)
                 {
-                    _ticksTillNext = Common.Random.Next(20);
+                    _ticksTillNext = Common.Random.Next(20) + 1;
                     Visibility = Visibility.Collapsed;
                 }
                 Opacity += _opacityAnimate;

@@ -119,6 +119,7 @@ namespace Jewel.Components
             bi.CreateOptions = BitmapCreateOptions.None;
             System.IO.Stream stream = Application.GetResourceStream(new Uri(url, UriKind.Relative)).Stream; 
             bi.SetSource(stream);
+            stream.Close();
             Bitmap = new WriteableBitmap(bi);
             X = 0;
             Y = 0;

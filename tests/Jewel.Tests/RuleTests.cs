@@ -58,9 +58,9 @@ namespace Jewel.Tests
         {
             // Common reads the page address of the running application
             new Game();
-            Assert.Equal(44, Common.GetDistanceValue(0, 0, 3, 1));
-            Assert.Equal(44, Common.GetDistanceValue(3, 1, 0, 0));
-            Assert.Equal(44, Common.GetDistanceValue(0, 0, 1, 3));
+            Assert.Equal(34, Common.GetDistanceValue(0, 0, 3, 1));
+            Assert.Equal(34, Common.GetDistanceValue(3, 1, 0, 0));
+            Assert.Equal(34, Common.GetDistanceValue(0, 0, 1, 3));
         }
 
         [Fact]
